@@ -1,0 +1,6 @@
+using System;
+
+namespace WeakListSample {
+    class Teste<T> where T : class, IDisposable {
+    }
+}

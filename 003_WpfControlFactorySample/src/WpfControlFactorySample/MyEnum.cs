@@ -1,0 +1,13 @@
+using Jalmevia;
+
+namespace WpfControlFactorySample
+{
+    public enum MyEnum
+    {
+        [DisplayName("This is an enum value")]
+        ThisIsAnEnumValue,
+
+        [DisplayName("And this is another enum value")]
+        OtherEnumValue,
+    }
+}

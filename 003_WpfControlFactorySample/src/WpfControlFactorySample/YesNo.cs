@@ -1,0 +1,8 @@
+namespace WpfControlFactorySample
+{
+    public enum YesNo
+    {
+        No,
+        Yes,
+    }
+}
