@@ -11,7 +11,7 @@ namespace Jalmevia.Polar.Virtualization.Instructions
         /// <summary>
         /// Sets the actual instruction index to InstructionIndex.
         /// </summary>
-        public void Run( PolarVirtualMachine virtualMachine )
+        public override void Run( PolarVirtualMachine virtualMachine )
         {
             virtualMachine._actualFrame._instructionIndex = InstructionIndex;
         }
@@ -23,5 +23,47 @@ namespace Jalmevia.Polar.Virtualization.Instructions
         {
             return "GotoDirect to instruction " + InstructionIndex;
         }
+    }
+
+    /// <summary>
+    /// Goes to InstructionIndex when the local is True.
+    /// </summary>
+    public sealed class GotoIfTrue : GotoInstructionBase
+    {
+        /// <summary>
+        /// Goes to InstructionIndex when the local is True.
+        /// </summary>
+        public override void Run( PolarVirtualMachine virtualMachine )
+        {
+            PolarStackFrame actualFrame = virtualMachine._actualFrame;
+            if( (bool)actualFrame._locals[ LocalIndex ] )
+                actualFrame._instructionIndex = InstructionIndex;
+        }
+
+        /// <summary>
+        /// The boolean local.
+        /// </summary>
+        public int LocalIndex { get; set; }
+    }
+
+    /// <summary>
+    /// Goes to InstructionIndex when the local is False.
+    /// </summary>
+    public sealed class GotoIfFalse : GotoInstructionBase
+    {
+        /// <summary>
+        /// Goes to InstructionIndex when the local is False.
+        /// </summary>
+        public override void Run( PolarVirtualMachine virtualMachine )
+        {
+            PolarStackFrame actualFrame = virtualMachine._actualFrame;
+            if( !(bool)actualFrame._locals[ LocalIndex ] )
+                actualFrame._instructionIndex = InstructionIndex;
+        }
+
+        /// <summary>
+        /// The boolean local.
+        /// </summary>
+        public int LocalIndex { get; set; }
     }
 }

@@ -40,7 +40,7 @@ namespace Jalmevia.Polar.Virtualization.Instructions.Math
         /// <summary>
         /// a % b
         /// </summary>
-        public void Run( PolarVirtualMachine virtualMachine )
+        public override void Run( PolarVirtualMachine virtualMachine )
         {
             PolarStackFrame actualFrame = virtualMachine._actualFrame;
             object[] locals = actualFrame._locals;
@@ -83,7 +83,7 @@ namespace Jalmevia.Polar.Virtualization.Instructions.Math
         /// <summary>
         /// a &amp; b
         /// </summary>
-        public void Run( PolarVirtualMachine virtualMachine )
+        public override void Run( PolarVirtualMachine virtualMachine )
         {
             PolarStackFrame actualFrame = virtualMachine._actualFrame;
             object[] locals = actualFrame._locals;
@@ -94,5 +94,195 @@ namespace Jalmevia.Polar.Virtualization.Instructions.Math
 
             locals[ ResultLocalIndex ] = result;
         }
+    }
+
+    /// <summary>
+    /// a + b
+    /// </summary>
+    public sealed class Add : TwoOneInstructionBase
+    {
+        /// <summary>
+        /// a + b
+        /// </summary>
+        public override void Run( PolarVirtualMachine virtualMachine )
+        {
+            PolarStackFrame actualFrame = virtualMachine._actualFrame;
+            object[] locals = actualFrame._locals;
+
+            long first = (long)locals[ FirstLocalIndex ];
+            long second = (long)locals[ SecondLocalIndex ];
+            long result = first + second;
+
+            locals[ ResultLocalIndex ] = result;
+        }
+    }
+
+    /// <summary>
+    /// a - b
+    /// </summary>
+    public sealed class Subtract : TwoOneInstructionBase
+    {
+        /// <summary>
+        /// a - b
+        /// </summary>
+        public override void Run( PolarVirtualMachine virtualMachine )
+        {
+            PolarStackFrame actualFrame = virtualMachine._actualFrame;
+            object[] locals = actualFrame._locals;
+
+            long first = (long)locals[ FirstLocalIndex ];
+            long second = (long)locals[ SecondLocalIndex ];
+            long result = first - second;
+
+            locals[ ResultLocalIndex ] = result;
+        }
+    }
+
+    /// <summary>
+    /// a * b
+    /// </summary>
+    public sealed class Multiply : TwoOneInstructionBase
+    {
+        /// <summary>
+        /// a * b
+        /// </summary>
+        public override void Run( PolarVirtualMachine virtualMachine )
+        {
+            PolarStackFrame actualFrame = virtualMachine._actualFrame;
+            object[] locals = actualFrame._locals;
+
+            long first = (long)locals[ FirstLocalIndex ];
+            long second = (long)locals[ SecondLocalIndex ];
+            long result = first * second;
+
+            locals[ ResultLocalIndex ] = result;
+        }
+    }
+
+    /// <summary>
+    /// a / b
+    /// </summary>
+    public sealed class Divide : TwoOneInstructionBase
+    {
+        /// <summary>
+        /// a / b
+        /// </summary>
+        public override void Run( PolarVirtualMachine virtualMachine )
+        {
+            PolarStackFrame actualFrame = virtualMachine._actualFrame;
+            object[] locals = actualFrame._locals;
+
+            long first = (long)locals[ FirstLocalIndex ];
+            long second = (long)locals[ SecondLocalIndex ];
+            long result = first / second;
+
+            locals[ ResultLocalIndex ] = result;
+        }
+    }
+
+    /// <summary>
+    /// a | b
+    /// </summary>
+    public sealed class BitwiseOr : TwoOneInstructionBase
+    {
+        /// <summary>
+        /// a | b
+        /// </summary>
+        public override void Run( PolarVirtualMachine virtualMachine )
+        {
+            PolarStackFrame actualFrame = virtualMachine._actualFrame;
+            object[] locals = actualFrame._locals;
+
+            long first = (long)locals[ FirstLocalIndex ];
+            long second = (long)locals[ SecondLocalIndex ];
+            long result = first | second;
+
+            locals[ ResultLocalIndex ] = result;
+        }
+    }
+
+    /// <summary>
+    /// a ^ b
+    /// </summary>
+    public sealed class BitwiseXor : TwoOneInstructionBase
+    {
+        /// <summary>
+        /// a ^ b
+        /// </summary>
+        public override void Run( PolarVirtualMachine virtualMachine )
+        {
+            PolarStackFrame actualFrame = virtualMachine._actualFrame;
+            object[] locals = actualFrame._locals;
+
+            long first = (long)locals[ FirstLocalIndex ];
+            long second = (long)locals[ SecondLocalIndex ];
+            long result = first ^ second;
+
+            locals[ ResultLocalIndex ] = result;
+        }
+    }
+
+    /// <summary>
+    /// a &lt;&lt; b
+    /// </summary>
+    public sealed class BitShiftLeft : TwoOneInstructionBase
+    {
+        /// <summary>
+        /// a &lt;&lt; b
+        /// </summary>
+        public override void Run( PolarVirtualMachine virtualMachine )
+        {
+            PolarStackFrame actualFrame = virtualMachine._actualFrame;
+            object[] locals = actualFrame._locals;
+
+            long first = (long)locals[ FirstLocalIndex ];
+            long second = (long)locals[ SecondLocalIndex ];
+            long result = first << (int)second;
+
+            locals[ ResultLocalIndex ] = result;
+        }
+    }
+
+    /// <summary>
+    /// a &gt;&gt; b
+    /// </summary>
+    public sealed class BitShiftRight : TwoOneInstructionBase
+    {
+        /// <summary>
+        /// a &gt;&gt; b
+        /// </summary>
+        public override void Run( PolarVirtualMachine virtualMachine )
+        {
+            PolarStackFrame actualFrame = virtualMachine._actualFrame;
+            object[] locals = actualFrame._locals;
+
+            long first = (long)locals[ FirstLocalIndex ];
+            long second = (long)locals[ SecondLocalIndex ];
+            long result = first >> (int)second;
+
+            locals[ ResultLocalIndex ] = result;
+        }
+    }
+
+    /// <summary>
+    /// --a
+    /// </summary>
+    public sealed class Decrement : IPolarInstruction
+    {
+        /// <summary>
+        /// --a
+        /// </summary>
+        public void Run( PolarVirtualMachine virtualMachine )
+        {
+            object[] locals = virtualMachine._actualFrame._locals;
+            long local = (long)locals[ LocalIndex ];
+            local--;
+            locals[ LocalIndex ] = local;
+        }
+
+        /// <summary>
+        /// local is decremented by one each time this method runs.
+        /// </summary>
+        public int LocalIndex { get; set; }
     }
 }

@@ -232,7 +232,7 @@ namespace Jalmevia.Polar.Parsing
                 }
             }
 
-            throw _tokens.CompilerException("Can't find type: " + typeName);
+            throw typeTokens.CompilerException("Can't find type: " + typeName);
         }
 
         private object _GetTypeStartingFromNamespace(_TokenList typeTokens)
