@@ -229,6 +229,7 @@ namespace Jalmevia.Polar.Parsing
                 foreach (var usingNamespace in ns._usings)
                 {
                     if (usingNamespace._classParsers.TryGetValue(typeName, out classParser)) return classParser;
+                    if (usingNamespace._dotNetTypes.TryGetValue(typeName, out type)) return type;
                 }
             }
 

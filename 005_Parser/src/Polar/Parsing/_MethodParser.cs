@@ -1037,8 +1037,8 @@ namespace Jalmevia.Polar.Parsing
 						_AddInstruction(disposableInstance, token);
 						_AddInstruction(new SetParameter{ParameterIndex = 0, LocalIndex = disposableLocal._index}, token);
 						_AddInstruction(CallMethodWithoutResult.Instance, token);
-						_AddInstruction(Rethrow.Instance, token);
 						gotoAfterIf.InstructionIndex = _instructions.Count;
+						_AddInstruction(Rethrow.Instance, token);
 						break;
 					case _TokenType.Static:
 						_ParseDot();
@@ -1087,14 +1087,16 @@ namespace Jalmevia.Polar.Parsing
 			_AddInstruction(PopCatchFinally.Instance, finallyToken);
 			tryCatchFinally.InstructionIndex = _instructions.Count;
 			var frameCount = _parseContinueList.Count;
+			var continueCount = _catchFinallyContinues.Count;
 			_parseContinueList.Add(_GotoEndFinally);
 			_ParseSingleOrMultipleInstructions();
 			finallyToken = _tokens.GetActual();
 			_AddInstruction(Rethrow.Instance, finallyToken);
 			_parseContinueList.RemoveAt(frameCount);
 			var instructionIndex = _instructions.Count;
-			foreach (var instruction in _catchFinallyContinues)
+			foreach (var instruction in _catchFinallyContinues.Skip(continueCount))
 				instruction.InstructionIndex = instructionIndex;
+			_catchFinallyContinues.RemoveRange(continueCount, _catchFinallyContinues.Count - continueCount);
 		}
 
 		readonly List<GotoInstructionBase> _catchFinallyContinues = new List<GotoInstructionBase>();
