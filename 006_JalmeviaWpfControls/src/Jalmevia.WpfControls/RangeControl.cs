@@ -7,6 +7,7 @@ using Jalmevia.DataTypes;
 using Jalmevia.Ranges;
 
 using JalmeviaDisplayNameAttribute = Jalmevia.Extensions.DisplayNameExtensions.JalmeviaDisplayNameAttribute;
+using Range = Jalmevia.Ranges.Range;
 
 namespace Jalmevia.WpfControls {
 

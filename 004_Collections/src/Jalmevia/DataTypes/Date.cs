@@ -1,0 +1,63 @@
+using System;
+using System.Globalization;
+
+namespace Jalmevia.DataTypes {
+	/// <summary>
+	/// A day, with no time. Its text form is yyyy-MM-dd.
+	/// </summary>
+	public struct Date {
+		private readonly DateTime fValue;
+
+		public Date(int year, int month, int day) {
+			fValue = new DateTime(year, month, day);
+		}
+
+		public static Date Today {
+			get { return new Date(DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day); }
+		}
+
+		public int Year {
+			get { return fValue.Year; }
+		}
+
+		public int Month {
+			get { return fValue.Month; }
+		}
+
+		public int Day {
+			get { return fValue.Day; }
+		}
+
+		public static Date Parse(string text) {
+			var value = DateTime.ParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+			return new Date(value.Year, value.Month, value.Day);
+		}
+
+		public override string ToString() {
+			return fValue.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+		}
+	}
+
+	/// <summary>
+	/// A time of day, in whole seconds. Its text form is HH:mm:ss.
+	/// </summary>
+	public struct Time {
+		private readonly TimeSpan fValue;
+
+		private Time(TimeSpan value) {
+			fValue = TimeSpan.FromSeconds(Math.Floor(value.TotalSeconds));
+		}
+
+		public static Time Now {
+			get { return new Time(DateTime.Now.TimeOfDay); }
+		}
+
+		public static Time Parse(string text) {
+			return new Time(TimeSpan.ParseExact(text, @"hh\:mm\:ss", CultureInfo.InvariantCulture));
+		}
+
+		public override string ToString() {
+			return fValue.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture);
+		}
+	}
+}
