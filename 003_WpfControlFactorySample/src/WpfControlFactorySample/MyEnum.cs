@@ -1,4 +1,5 @@
 using Jalmevia;
+using DisplayName = Jalmevia.Extensions.DisplayNameExtensions.JalmeviaDisplayNameAttribute;
 
 namespace WpfControlFactorySample
 {

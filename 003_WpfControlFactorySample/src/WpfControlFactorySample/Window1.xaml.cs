@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Windows;
 using Jalmevia;
+using DisplayName = Jalmevia.Extensions.DisplayNameExtensions.JalmeviaDisplayNameAttribute;
 using Jalmevia.WpfControls;
 using Jalmevia.DataTypes;
 

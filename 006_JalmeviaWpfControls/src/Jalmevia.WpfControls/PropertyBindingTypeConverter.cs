@@ -13,6 +13,48 @@ using System.Windows.Controls;
 using Jalmevia.WpfControls.BoundGridParts;
 
 namespace Jalmevia.WpfControls {
+	public class PropertyBindingTypeConverter : TypeConverter {
+
+		public override bool CanConvertFrom( ITypeDescriptorContext context, Type sourceType ) {
+			return sourceType == typeof( String );
+		}
+
+		public override bool CanConvertTo( ITypeDescriptorContext context, Type destinationType ) {
+			return destinationType == typeof( String );
+		}
+
+		public override object ConvertFrom( ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value ) {
+			return ConvertFrom( value as String );
+		}
+
+		public override object ConvertTo( ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value, Type destinationType ) {
+			return ConvertTo( value as PropertyBinding );
+		}
+
+		// Namespace.Type.Property=Display name (the display name is optional).
+		public static PropertyBinding ConvertFrom( String value ) {
+			if (String.IsNullOrEmpty( value ))
+				return null;
+			PropertyBinding propertyBinding = new PropertyBinding();
+			Int32 indexOfEquals = value.IndexOf( '=' );
+			if (indexOfEquals != -1) {
+				propertyBinding.DisplayName = value.Substring( indexOfEquals + 1 );
+				value = value.Substring( 0, indexOfEquals );
+			}
+			propertyBinding.Property = PropertyInfoTypeConverter.ConvertFrom( value );
+			return propertyBinding;
+		}
+
+		public static String ConvertTo( PropertyBinding propertyBinding ) {
+			if (propertyBinding == null)
+				return null;
+			String strProperty = PropertyInfoTypeConverter.ConvertTo( propertyBinding.Property );
+			if (propertyBinding.DisplayName == null)
+				return strProperty;
+			return strProperty + '=' + propertyBinding.DisplayName;
+		}
+	}
+
 	public class GridPropertyBindingTypeConverter : TypeConverter {
 
 		public override bool CanConvertFrom( ITypeDescriptorContext context, Type sourceType ) {

@@ -14,7 +14,7 @@ namespace Jalmevia.WpfControls
 			if (children.Count == 0)
 				return base.MeasureOverride(availableSize);
 
-			foreach( var child in children)
+			foreach( UIElement child in children)
 			{
 				child.Measure(availableSize);
 				var size = child.DesiredSize;

@@ -72,7 +72,7 @@ namespace Jalmevia.WpfControls
 			if (totalChildren == 0)
 				return base.MeasureOverride(availableSize);
 
-			foreach (var child in children)
+			foreach (UIElement child in children)
 				child.Measure(availableSize);
 
 			int columnCount, expectedRowCount;
@@ -129,7 +129,7 @@ namespace Jalmevia.WpfControls
 			var currentX = 0.0d;
 			var currentY = 0.0d;
 
-			foreach (var child in children)
+			foreach (UIElement child in children)
 			{
 				currentColumn++;
 				if (currentColumn == expectedColumnCount)
