@@ -1,3 +1,4 @@
+using Jalmevia.Threading;
 using Xunit;
 
 namespace Jalmevia.Tests.Polar {
@@ -89,6 +90,7 @@ namespace Jalmevia.Tests.Polar {
 			Assert.Null(compiler.Run("T.P.Conditions", 0L));
 			Assert.Equal("other", compiler.Run("T.P.Conditions", 2L));
 			Assert.Equal(21L + 6L + 110L, compiler.Run("T.P.Calls"));
+			Assert.Throws<PolarVirtualMachineException>(() => compiler.Run("T.P.Sum"));
 		}
 
 		[Theory]
