@@ -37,8 +37,16 @@ namespace PolarExample
 
             var lastDot = args[1].LastIndexOf('.');
             var method = compiler.GetClass(args[1].Substring(0, lastDot)).GetMethod(args[1].Substring(lastDot + 1));
-            Console.WriteLine("Result: " + new PolarVirtualMachine().Run(method));
-            return 0;
+            try
+            {
+                Console.WriteLine("Result: " + new PolarVirtualMachine().Run(method));
+                return 0;
+            }
+            catch (Exception exception) when (exception.Data.Contains("PolarLineNumber"))
+            {
+                Console.Error.WriteLine(exception.GetType().FullName + " at Polar line " + exception.Data["PolarLineNumber"] + ": " + exception.Message);
+                return 1;
+            }
         }
     }
 }
