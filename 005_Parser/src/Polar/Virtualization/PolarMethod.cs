@@ -55,17 +55,17 @@ namespace Jalmevia.Polar.Virtualization
 
     public sealed class PolarParameter
     {
+        /// <summary>
+        /// The compiler gives no parameterType (null): the parser has checked the arguments' types.
+        /// </summary>
         public PolarParameter(string name, object parameterType, object defaultValue, bool isRequired)
         {
             Name = name;
-            ParameterType = parameterType;
             DefaultValue = defaultValue;
             IsRequired = isRequired;
         }
 
         public string Name { get; }
-
-        public object ParameterType { get; }
 
         /// <summary>
         /// The value of the parameter when a call does not give it.
