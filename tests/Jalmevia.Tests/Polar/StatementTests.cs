@@ -66,6 +66,15 @@ namespace Jalmevia.Tests.Polar {
             return ""other"";
         }
 
+        public static long SelfAssign()
+        {
+            long x = 3;
+            x = 10 - x;
+            long n = 5;
+            n = 1 + n;
+            return x + n * 10;
+        }
+
         public static long Calls()
         {
             return static.Sum(1) + static.Sum(1, 2, 3) + P.Sum(100, 10);
@@ -89,6 +98,7 @@ namespace Jalmevia.Tests.Polar {
 			Assert.Equal("negative or one", compiler.Run("T.P.Conditions", 1L));
 			Assert.Null(compiler.Run("T.P.Conditions", 0L));
 			Assert.Equal("other", compiler.Run("T.P.Conditions", 2L));
+			Assert.Equal(7L + 60L, compiler.Run("T.P.SelfAssign"));
 			Assert.Equal(21L + 6L + 110L, compiler.Run("T.P.Calls"));
 			Assert.Throws<PolarVirtualMachineException>(() => compiler.Run("T.P.Sum"));
 		}
@@ -96,6 +106,7 @@ namespace Jalmevia.Tests.Polar {
 		[Theory]
 		[InlineData("long a = 1 long b = 2;")]
 		[InlineData("long a = 1; b = a;")]
+		[InlineData("long a = 1; a = \"x\";")]
 		[InlineData("var s = \"never closed;\n")]
 		[InlineData("var o = new Unknown();")]
 		[InlineData("} public static Unknown N() {")]

@@ -563,7 +563,12 @@ namespace Jalmevia.Polar.Parsing
 			{
 				case _TokenType.EqualsSet:
 					using (_ReduceLocalsOnEnd())
-						_ParseExpression_PutOnLocal(inLocalDefinition);
+					{
+						var value = _CreateUnnamedLocal(null);
+						_ParseExpression_PutOnLocal(value);
+						inLocalDefinition.SetType(value._type);
+						_AddInstruction(new CopyLocalToLocal { FromLocalIndex = value._index, ToLocalIndex = inLocalDefinition._index }, token);
+					}
 					break;
 				case _TokenType.Dot:
 					var type = inLocalDefinition._type;
@@ -1862,7 +1867,7 @@ namespace Jalmevia.Polar.Parsing
 
 					var result = _CreateUnnamedLocal(null);
 					_tokens._position -= 2;
-					_ParseExpression_PutOnLocal(result);
+					_ParseSingleItem_PutOnLocal(result);
 					return result;
 				}
 				default:
