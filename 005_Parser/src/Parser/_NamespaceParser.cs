@@ -157,7 +157,7 @@ namespace Jalmevia.Polar.Parsing
             {
                 var token = usingTokens.GetNext();
 
-                if (token._type != _TokenType.Using) throw _tokens.CompilerException("using token expected. Internal compiler error.");
+                if (token._type != _TokenType.Using) throw usingTokens.CompilerException("using token expected. Internal compiler error.");
 
                 var currentNamespace = _globalNamespace;
 
@@ -165,12 +165,12 @@ namespace Jalmevia.Polar.Parsing
                 {
                     token = usingTokens.GetNext();
 
-                    if (token._type != _TokenType.UpperName) throw _tokens.CompilerException("A namespace name is expected (uppercase beginning).");
+                    if (token._type != _TokenType.UpperName) throw usingTokens.CompilerException("A namespace name is expected (uppercase beginning).");
 
                     var usingName = (string)token._value;
                     currentNamespace = currentNamespace._innerNamespaces.GetValueOrDefault(usingName);
 
-                    if (currentNamespace == null) throw _tokens.CompilerException("Can't find namespace: " + usingName);
+                    if (currentNamespace == null) throw usingTokens.CompilerException("Can't find namespace: " + usingName);
 
                     token = usingTokens.GetNext();
 
@@ -184,7 +184,7 @@ namespace Jalmevia.Polar.Parsing
                             cycle = false;
                             break;
                         default:
-                            throw _tokens.CompilerException("Expecting dot (.) or semi-collon (;).");
+                            throw usingTokens.CompilerException("Expecting dot (.) or semi-collon (;).");
                     }
                 }
             }

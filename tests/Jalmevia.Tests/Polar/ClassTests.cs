@@ -76,6 +76,13 @@ namespace C
         {
             return 3;
         }
+
+        public static long Operand()
+        {
+            var c = new Counter();
+            c.count = 3;
+            return 10 - c.count + 5;
+        }
     }
 }";
 
@@ -86,6 +93,7 @@ namespace C
 			Assert.Equal(8000L + 3 + 10 + 100, compiler.Run("C.Use.Fields"));
 			Assert.Equal(40L + 7 + 300, compiler.Run("C.Use.Properties"));
 			Assert.Equal(11L, compiler.Run("C.Use.Methods"));
+			Assert.Equal(12L, compiler.Run("C.Use.Operand"));
 		}
 
 		[Fact]
@@ -94,7 +102,7 @@ namespace C
 			Assert.Equal(24, Assert.Throws<PolarCompilerException>(() => Polar.Compile(readOnly, CounterUnit)).LineNumber);
 
 			Assert.Throws<PolarCompilerException>(() => Polar.Compile(UseUnit, CounterUnit, CounterUnit));
-			Assert.Throws<PolarCompilerException>(() => Polar.Compile(UseUnit.Replace("using A.B;", "using A.X;"), CounterUnit));
+			Assert.Equal(1, Assert.Throws<PolarCompilerException>(() => Polar.Compile(UseUnit.Replace("using A.B;", "using A.X;"), CounterUnit)).LineNumber);
 			Assert.Throws<PolarCompilerException>(() => Polar.Compile(UseUnit.Replace("c.Add(2);", "c.Remove(2);"), CounterUnit));
 		}
 	}
