@@ -69,10 +69,7 @@ namespace Jalmevia.Tests {
 		}
 
 		[Fact]
-		public void DatesAndTimesGoToTextAndBack() {
-			Assert.Equal("2024-02-29", new Date(2024, 2, 29).ToString());
-			Assert.Equal(new Date(2024, 2, 29), Date.Parse("2024-02-29"));
-
+		public void TimesGoToTextAndBack() {
 			var now = Time.Now;
 			Assert.Equal(now, Time.Parse(now.ToString()));
 			Assert.Equal("07:05:09", Time.Parse("07:05:09").ToString());

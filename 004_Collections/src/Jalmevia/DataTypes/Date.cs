@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace Jalmevia.DataTypes {
 	/// <summary>
-	/// A day, with no time. Its text form is yyyy-MM-dd.
+	/// A day, with no time.
 	/// </summary>
 	public struct Date {
 		private readonly DateTime fValue;
@@ -26,15 +26,6 @@ namespace Jalmevia.DataTypes {
 
 		public int Day {
 			get { return fValue.Day; }
-		}
-
-		public static Date Parse(string text) {
-			var value = DateTime.ParseExact(text, "yyyy-MM-dd", CultureInfo.InvariantCulture);
-			return new Date(value.Year, value.Month, value.Day);
-		}
-
-		public override string ToString() {
-			return fValue.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 		}
 	}
 

@@ -23,10 +23,6 @@ namespace Jalmevia.DataTypes {
 		public static explicit operator Type(TypeWrapper typeWrapper) {
 			return typeWrapper.Value;
 		}
-
-		public override string ToString() {
-			return TypeWrapperTypeConverter.ConvertTo(this);
-		}
 	}
 
 	public class TypeWrapperTypeConverter : TypeConverter {
