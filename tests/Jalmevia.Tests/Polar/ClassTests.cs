@@ -31,6 +31,17 @@ namespace Jalmevia.Tests.Polar {
         {
             return x + x;
         }
+
+        public long Plus(long amount)
+        {
+            return this.count + amount;
+        }
+
+        public long Doubled()
+        {
+            long t = this.Plus(0);
+            return t + t;
+        }
     }
 }";
 
@@ -65,7 +76,10 @@ namespace C
         {
             Counter.Twice(1);
             static.Nothing();
-            return Counter.Twice(4) + static.Three();
+            var c = new Counter();
+            c.count = 20;
+            long p = c.Plus(1);
+            return Counter.Twice(4) + static.Three() + p + c.Doubled();
         }
 
         private static void Nothing()
@@ -92,7 +106,7 @@ namespace C
 
 			Assert.Equal(8000L + 3 + 10 + 100, compiler.Run("C.Use.Fields"));
 			Assert.Equal(40L + 7 + 300, compiler.Run("C.Use.Properties"));
-			Assert.Equal(11L, compiler.Run("C.Use.Methods"));
+			Assert.Equal(11L + 21 + 40, compiler.Run("C.Use.Methods"));
 			Assert.Equal(12L, compiler.Run("C.Use.Operand"));
 		}
 
@@ -104,6 +118,7 @@ namespace C
 			Assert.Throws<PolarCompilerException>(() => Polar.Compile(UseUnit, CounterUnit, CounterUnit));
 			Assert.Equal(1, Assert.Throws<PolarCompilerException>(() => Polar.Compile(UseUnit.Replace("using A.B;", "using A.X;"), CounterUnit)).LineNumber);
 			Assert.Throws<PolarCompilerException>(() => Polar.Compile(UseUnit.Replace("c.Add(2);", "c.Remove(2);"), CounterUnit));
+			Assert.Equal(13, Assert.Throws<PolarCompilerException>(() => Polar.Compile(UseUnit.Replace("c.Add(2);", "long v = c.Add(2);"), CounterUnit)).LineNumber);
 		}
 	}
 }

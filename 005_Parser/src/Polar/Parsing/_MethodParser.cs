@@ -838,10 +838,13 @@ namespace Jalmevia.Polar.Parsing
 			}
 		}
 
-		void _Parse_InsideMethod_WriteMode(_MethodParser method, _LocalDefinition instanceLocal)
+		void _Parse_InsideMethod_WriteMode(_MethodParser method, _LocalDefinition instanceLocal, _LocalDefinition? resultLocal = null)
 		{
 			if (method._isStatic)
 				throw _tokens.CompilerException("Method is static: " + method._name);
+
+			if (resultLocal != null && method._returnType == null)
+				throw _tokens.CompilerException("The method being invoked does not generates any result values.");
 
 			var token = _ParseOpenParenthesis();
 
@@ -864,7 +867,13 @@ namespace Jalmevia.Polar.Parsing
 				parameterIndex++;
 			}
 
-			_AddInstruction(CallMethodWithoutResult.Instance, token);
+			if (resultLocal == null)
+			{
+				_AddInstruction(CallMethodWithoutResult.Instance, token);
+				return;
+			}
+
+			_AddInstruction(new CallMethodWithResult {ResultIndex = resultLocal._index}, token);
 		}
 
 		void _Parse_InsideProperty_WriteMode(_PropertyParser property, _LocalDefinition instanceLocal)
@@ -2455,7 +2464,7 @@ namespace Jalmevia.Polar.Parsing
 			_AddInstruction(instruction, token);
 		}
 
-		void _Parse_InsideMethod_ReadMode(_MethodParser method, _LocalDefinition resultLocal, _LocalDefinition instanceLocal) => throw new NotImplementedException();
+		void _Parse_InsideMethod_ReadMode(_MethodParser method, _LocalDefinition resultLocal, _LocalDefinition instanceLocal) => _Parse_InsideMethod_WriteMode(method, instanceLocal, resultLocal);
 
 		void _Parse_InsideDotNetInstance_ReadMode(Type type, _LocalDefinition instanceLocal, _LocalDefinition resultLocal)
 		{
