@@ -35,8 +35,10 @@ namespace Jalmevia.Polar.Virtualization.Instructions.DotNet
         /// </summary>
         public void Run( PolarVirtualMachine virtualMachine )
         {
+            virtualMachine._preparedMethod = null;
             virtualMachine._preparedDotNetMethod = Constructor;
             virtualMachine._preparedArguments = new object[ Constructor.GetParameters().Length ];
+            Array.Fill( virtualMachine._preparedArguments, Type.Missing );
         }
 
         public ConstructorInfo Constructor { get; set; }

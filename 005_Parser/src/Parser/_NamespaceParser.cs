@@ -100,7 +100,7 @@ namespace Jalmevia.Polar.Parsing
                     _ParseInnerNamespace();
                     return;
                 default:
-                    throw _tokens.CompilerException("Expecting dot (.) or block-opening ({).");
+                    throw tokenList.CompilerException("Expecting dot (.) or block-opening ({).");
             }
         }
 
@@ -214,7 +214,7 @@ namespace Jalmevia.Polar.Parsing
             int startAt = typeTokens._startAt;
             int endIncluding = typeTokens._endIncluding;
 
-            if (validateEnd && endIncluding - startAt != 1) throw _tokens.CompilerException("Expecting a single typename.");
+            if (validateEnd && endIncluding - startAt != 1) throw typeTokens.CompilerException("Expecting a single typename.");
 
             var typeName = (string)token._value;
 

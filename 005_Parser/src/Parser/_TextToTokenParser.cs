@@ -44,6 +44,7 @@ namespace Jalmevia.Polar.Parsing
                     case '\t':
                         break;
                     case '\n':
+                        if (_position == 0 || _unit[_position - 1] != '\r') _lineNumber++;
                         break;
                     case ' ':
                         break;
@@ -250,6 +251,9 @@ namespace Jalmevia.Polar.Parsing
                             case '\r':
                                 _lineNumber++;
                                 break;
+                            case '\n':
+                                if (_unit[serachingPosition - 1] != '\r') _lineNumber++;
+                                break;
                             case '*':
                                 positionForLookahead = serachingPosition + 1;
                                 if (positionForLookahead < length)
@@ -272,7 +276,7 @@ namespace Jalmevia.Polar.Parsing
                     _position = positionForLookahead + 1;
                     while (_position < length)
                     {
-                        if (_unit[_position] == '\r')
+                        if (_unit[_position] == '\r' || _unit[_position] == '\n')
                         {
                             _lineNumber++;
                             break;
@@ -554,6 +558,9 @@ namespace Jalmevia.Polar.Parsing
                             case '"':
                                 _stringBuilder.Append('"');
                                 break;
+                            case '\\':
+                                _stringBuilder.Append('\\');
+                                break;
                             default:
                                 throw ParserException("Unknown character escape " + c);
                         }
@@ -605,6 +612,7 @@ namespace Jalmevia.Polar.Parsing
                         c = '\n';
                         break;
                     case '\'':
+                    case '\\':
                         break;
                     default:
                         throw ParserException("Unknown character scape " + c);
@@ -742,6 +750,9 @@ namespace Jalmevia.Polar.Parsing
 
                     _AddToken(_TokenType.NumberInt64, unchecked((long)ul));
                     _position = i - 1;
+                    break;
+                case '.':
+                    _Number();
                     break;
                 default:
                     _AddToken(_TokenType.NumberInt64, (long)0);

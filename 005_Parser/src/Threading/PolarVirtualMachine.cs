@@ -98,7 +98,7 @@ namespace Jalmevia.Threading
         }
 
         /// <summary>
-        /// Makes the prepared call. A Polar method gets a new frame; a .NET method runs now.
+        /// Makes the prepared call. A Polar method gets a new frame; a .NET method or constructor runs now.
         /// </summary>
         internal void _Call(int resultIndex)
         {
@@ -111,13 +111,15 @@ namespace Jalmevia.Threading
 
             MethodBase method = _preparedDotNetMethod;
             object instance = null;
-            if (!method.IsStatic)
+            if (!method.IsStatic && !method.IsConstructor)
             {
                 instance = arguments[0];
                 arguments = arguments[1..];
             }
 
-            object result = method.Invoke(instance, BindingFlags.DoNotWrapExceptions, null, arguments, null);
+            object result = method is ConstructorInfo constructor
+                ? constructor.Invoke(BindingFlags.DoNotWrapExceptions, null, arguments, null)
+                : method.Invoke(instance, BindingFlags.DoNotWrapExceptions, null, arguments, null);
             if (resultIndex != -1)
                 _actualFrame._locals[resultIndex] = result;
         }

@@ -34,7 +34,7 @@ namespace Jalmevia.Tests.Polar {
 
         public long Plus(long amount)
         {
-            return this.count + amount;
+            return amount + this.count;
         }
 
         public long Doubled()

@@ -4,7 +4,7 @@ using Jalmevia.Threading;
 
 namespace Jalmevia.Tests.Polar {
 	/// <summary>
-	/// Compiles Polar units (written here with LF, fed with CRLF as Polar sources are) and runs their methods.
+	/// Compiles Polar units (written here with LF, fed with CRLF as the sample is) and runs their methods.
 	/// </summary>
 	internal static class Polar {
 		public static PolarCompiler Compile(bool isDebugable, Type[] dotNetTypes, params string[] units) {

@@ -1,3 +1,4 @@
+using Jalmevia.Polar;
 using Jalmevia.Threading;
 using Xunit;
 
@@ -75,6 +76,11 @@ namespace Jalmevia.Tests.Polar {
             return x + n * 10;
         }
 
+        public static long Terms(long a)
+        {
+            return a * 4 + 2 - a * 2;
+        }
+
         public static long Calls()
         {
             return static.Sum(1) + static.Sum(1, 2, 3) + P.Sum(100, 10);
@@ -99,8 +105,21 @@ namespace Jalmevia.Tests.Polar {
 			Assert.Null(compiler.Run("T.P.Conditions", 0L));
 			Assert.Equal("other", compiler.Run("T.P.Conditions", 2L));
 			Assert.Equal(7L + 60L, compiler.Run("T.P.SelfAssign"));
+			Assert.Equal(8L, compiler.Run("T.P.Terms", 3L));
 			Assert.Equal(21L + 6L + 110L, compiler.Run("T.P.Calls"));
 			Assert.Throws<PolarVirtualMachineException>(() => compiler.Run("T.P.Sum"));
+		}
+
+		[Fact]
+		public void ALineFeedUnitReadsCommentsFractionsAndBackslashes() {
+			var compiler = new PolarCompiler(false);
+			compiler.AddUnit("namespace T\n{\n    public sealed class P\n    {\n        // a comment\n" +
+				"        public static object Fraction() { return 0.25; }\n" +
+				"        public static object Backslash() { return \"a\\\\b\"; }\n    }\n}");
+			compiler.Compile();
+
+			Assert.Equal(0.25, compiler.Run("T.P.Fraction"));
+			Assert.Equal("a\\b", compiler.Run("T.P.Backslash"));
 		}
 
 		[Theory]

@@ -108,6 +108,8 @@ namespace Jalmevia.Polar.Parsing
 					_ParseDisposableUsing();
 					break;
 				case _TokenType.This:
+					if (_isStatic)
+						throw _tokens.CompilerException("\"this\" is not available in static methods.");
 					using(_ReduceLocalsOnEnd())
 						_ParseLocal_WriteMode(_thisDefinition);
 					_ParseSemicolon();
@@ -849,6 +851,8 @@ namespace Jalmevia.Polar.Parsing
 			var token = _ParseOpenParenthesis();
 
 			var paramaterLocals = _GetParameterLocals();
+			if (paramaterLocals.Count >= method._parameters.Count)
+				throw _tokens.CompilerException("Too many parameters for the method: " + method._name);
 
 			var prepareInstruction = new PrepareCall();
 			_preparedCalls.Add(new KeyValuePair<MethodCallBase, _MethodParser>(prepareInstruction, method));
@@ -1237,6 +1241,8 @@ namespace Jalmevia.Polar.Parsing
 			var token = _ParseOpenParenthesis();
 
 			var parameterlLocals = _GetParameterLocals();
+			if (parameterlLocals.Count > method._parameters.Count)
+				throw _tokens.CompilerException("Too many parameters for the method: " + method._name);
 
 			var prepareInstruction = new PrepareCall();
 			_preparedCalls.Add(new KeyValuePair<MethodCallBase, _MethodParser>(prepareInstruction, method));
@@ -1661,6 +1667,13 @@ namespace Jalmevia.Polar.Parsing
 						_AddInstruction(new Virtualization.Instructions.Math.BitwiseAnd { FirstLocalIndex = result._index, SecondLocalIndex = andNext._index, ResultLocalIndex = result._index }, nextToken);
 						continue;
 					}
+					case _TokenType.Add:
+					case _TokenType.Subtract:
+					case _TokenType.BitwiseOr:
+					case _TokenType.BitwiseXor:
+						_tokens._position--;
+						_ParseExpression_PutOnLocal2(result, true);
+						return;
 				}
 
 				_tokens._position--;
@@ -1668,7 +1681,7 @@ namespace Jalmevia.Polar.Parsing
 			}
 		}
 
-		void _ParseExpression_PutOnLocal2(_LocalDefinition resultLocal)
+		void _ParseExpression_PutOnLocal2(_LocalDefinition resultLocal, bool isFirstItemParsed = false)
 		{
 			var token = _tokens.GetNext();
 			if (token._type == _TokenType.New)
@@ -1678,7 +1691,8 @@ namespace Jalmevia.Polar.Parsing
 			}
 
 			_tokens._position--;
-			_ParseSingleItem_PutOnLocal(resultLocal);
+			if (!isFirstItemParsed)
+				_ParseSingleItem_PutOnLocal(resultLocal);
 
 			while (true)
 			{
@@ -1860,6 +1874,7 @@ namespace Jalmevia.Polar.Parsing
 					_AddInstruction(new Jalmevia.Polar.Virtualization.Instructions.Math.Not { LocalIndex = localNot._index }, valueToken);
 					return localNot;
 				}
+				case _TokenType.This:
 				case _TokenType.LowerName:
 				{
 					var name = (string) valueToken._value;
