@@ -47,7 +47,7 @@ namespace Jalmevia.WpfControls
 			fMustRecreate=false;
 
 			System.Type dataType=fDataType;
-			if(dataType==null) {Content=null; return;}
+			if(dataType==null) {Content=null; fInnerValueControl=null; return;}
 
 			UIElement newContent=ControlFactory.TryCreate(dataType, fDisplayName);
 
@@ -157,7 +157,7 @@ namespace Jalmevia.WpfControls
 		{
 			get
 			{
-				return fInnerValueControl.Value;
+				return fInnerValueControl==null ? null : fInnerValueControl.Value;
 			}
 
 			set

@@ -25,6 +25,7 @@ namespace Jalmevia.WpfControls {
 				if (value == null) {
 					items.Clear();
 				} else {
+					items.Clear();
 					Array values = Enum.GetValues( value );
 					foreach (Enum item in values) {
 						EnumWrapper enumWrapper = new EnumWrapper( item );

@@ -172,7 +172,7 @@ namespace Jalmevia.WpfControls {
 				GridPropertyBinding[] gridPropertyBindingProperties = new GridPropertyBinding[valueCount];
 				for (Int32 i = 0; i < valueCount; i++) {
 					var item = values[i];
-					if (typeName != null && item.IndexOf( '.' ) == -1)
+					if (typeName != null && item.Split( ',', '=' )[0].IndexOf( '.' ) == -1)
 						item = typeName + item;
 					GridPropertyBinding gpb = GridPropertyBindingTypeConverter.ConvertFrom( item );
 					gridPropertyBindingProperties[i] = gpb;

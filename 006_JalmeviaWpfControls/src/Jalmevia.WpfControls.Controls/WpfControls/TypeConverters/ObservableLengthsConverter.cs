@@ -27,7 +27,7 @@ namespace Jalmevia.WpfControls.TypeConverters
 			if (source == null)
 				return null;
 
-			var lengths = FromString(source);
+			var lengths = FromString(source, culture);
 
 			return new ObservableCollection<GridLength>(lengths);
 		}
@@ -43,7 +43,7 @@ namespace Jalmevia.WpfControls.TypeConverters
 
 		private static readonly GridLengthConverter _converter = new GridLengthConverter();
 
-		public static GridLength[] FromString(string lengths)
+		public static GridLength[] FromString(string lengths, CultureInfo culture = null)
 		{
 			var strings = lengths.Split(',');
 			var count = strings.Length;
@@ -55,7 +55,7 @@ namespace Jalmevia.WpfControls.TypeConverters
 			for (var i = 0; i < count; i++)
 			{
 				var source = strings[i].Trim();
-				result[i] = (GridLength)_converter.ConvertFrom(source);
+				result[i] = (GridLength)_converter.ConvertFrom(null, culture, source);
 			}
 
 			return result;
