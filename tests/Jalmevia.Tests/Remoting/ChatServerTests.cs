@@ -10,6 +10,16 @@ using Xunit;
 
 namespace Jalmevia.Tests.Remoting {
 	public sealed class ChatServerTests : IDisposable {
+		public interface IEcho {
+			DayOfWeek Next(DayOfWeek day);
+			DateTime Same(DateTime time);
+		}
+
+		public sealed class Echo : IEcho {
+			public DayOfWeek Next(DayOfWeek day) { return day + 1; }
+			public DateTime Same(DateTime time) { return time; }
+		}
+
 		private sealed class ChatClient : IClient, IDisposable {
 			public readonly BlockingCollection<Tuple<IClient, string>> Received = new BlockingCollection<Tuple<IClient, string>>();
 			public readonly RemotingClient Connection;
@@ -51,6 +61,7 @@ namespace Jalmevia.Tests.Remoting {
 			fServer.RegisterAcceptedCryptography<RijndaelManaged>();
 			fServer.RegisterAcceptedCryptography<TripleDESCryptoServiceProvider>();
 			fServer.Register(typeof(IServer), typeof(RemotingArticleSamples.Server.Server));
+			fServer.Register(typeof(IEcho), typeof(Echo));
 			fServerThread = new Thread(() => Assert.Throws<ObjectDisposedException>(() => fServer.Run(fPort)));
 			fServerThread.Start();
 		}
@@ -105,6 +116,19 @@ namespace Jalmevia.Tests.Remoting {
 
 				first.Server.SendMessage(first, "goes on");
 				Assert.Equal("goes on", first.Next().Item2);
+			}
+		}
+
+		[Fact]
+		public void EnumsAndDatesCrossTheConnectionWhole() {
+			using (var client = Connect(null)) {
+				var echo = client.Connection.GetService<IEcho>();
+				Assert.Equal(DayOfWeek.Tuesday, echo.Next(DayOfWeek.Monday));
+
+				var time = new DateTime(2026, 12, 11, 22, 8, 36, 123, DateTimeKind.Utc);
+				var back = echo.Same(time);
+				Assert.Equal(time, back);
+				Assert.Equal(DateTimeKind.Utc, back.Kind);
 			}
 		}
 	}

@@ -13,7 +13,10 @@ namespace Jalmevia.DataTypes {
 		}
 
 		public static Date Today {
-			get { return new Date(DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day); }
+			get {
+				var today = DateTime.Today;
+				return new Date(today.Year, today.Month, today.Day);
+			}
 		}
 
 		public int Year {

@@ -75,7 +75,9 @@ namespace Jalmevia.DataTypes {
 		}
 
 		public override string ToString() {
-			return Value.GetType().GetField(Value.ToString()).GetDisplayName();
+			// A flags combination or an undefined value has no field of its own: its text is shown.
+			var field = Value.GetType().GetField(Value.ToString());
+			return field == null ? Value.ToString() : field.GetDisplayName();
 		}
 	}
 }

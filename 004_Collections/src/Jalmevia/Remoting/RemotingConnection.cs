@@ -175,6 +175,9 @@ namespace Jalmevia.Remoting {
 			var typeCode = value == null ? TypeCode.Empty : Type.GetTypeCode(value.GetType());
 			if (typeCode != TypeCode.Object) {
 				writer.Write((byte)typeCode);
+				// An enum goes as its number, a date with its fractions of a second and its kind.
+				if (value is Enum) value = Convert.ChangeType(value, typeCode);
+				if (value is DateTime dateTime) value = dateTime.ToString("o", CultureInfo.InvariantCulture);
 				if (value != null) writer.Write(Convert.ToString(value, CultureInfo.InvariantCulture));
 				return;
 			}
@@ -217,8 +220,11 @@ namespace Jalmevia.Remoting {
 						}
 						return proxy;
 					}
+				case (byte)TypeCode.DateTime:
+					return DateTime.Parse(reader.ReadString(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 				default:
-					return Convert.ChangeType(reader.ReadString(), (TypeCode)tag, CultureInfo.InvariantCulture);
+					var value = Convert.ChangeType(reader.ReadString(), (TypeCode)tag, CultureInfo.InvariantCulture);
+					return type.IsEnum ? Enum.ToObject(type, value) : value;
 			}
 		}
 
