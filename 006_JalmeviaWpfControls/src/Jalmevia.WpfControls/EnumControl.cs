@@ -22,10 +22,8 @@ namespace Jalmevia.WpfControls {
 			set {
 				fPreferredDataType = value;
 				ItemCollection items = fComboBox.Items;
-				if (value == null) {
-					items.Clear();
-				} else {
-					items.Clear();
+				items.Clear();
+				if (value != null) {
 					Array values = Enum.GetValues( value );
 					foreach (Enum item in values) {
 						EnumWrapper enumWrapper = new EnumWrapper( item );
