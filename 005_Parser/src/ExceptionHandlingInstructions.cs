@@ -25,9 +25,9 @@ namespace Jalmevia.Polar.Virtualization.Instructions.ExceptionHandling
             Exception frameException = actualCatchFinally._exception;
             if( frameException == null )
             {
-                _CatchFinallyBlock toRestoreCachFinallyBlock = actualFrame._GetOuterCatchFinally_FromOtherStackFrameIfNeeded();
-                if( toRestoreCachFinallyBlock != null )
-                    actualFrame._actualException = toRestoreCachFinallyBlock._exception;
+                _CatchFinallyBlock toRestoreCatchFinallyBlock = actualFrame._GetOuterCatchFinally_FromOtherStackFrameIfNeeded();
+                if( toRestoreCatchFinallyBlock != null )
+                    actualFrame._actualException = toRestoreCatchFinallyBlock._exception;
 
                 actualFrame._catchFinally = actualCatchFinally._outerCatchFinally;
             }
@@ -152,8 +152,8 @@ namespace Jalmevia.Polar.Virtualization.Instructions.ExceptionHandling
         public void Run( PolarVirtualMachine virtualMachine )
         {
             PolarStackFrame actualFrame = virtualMachine._actualFrame;
-            _CatchFinallyBlock toRestoreCachFinallyBlock = actualFrame._GetOuterCatchFinally_FromOtherStackFrameIfNeeded();
-            actualFrame._actualException = toRestoreCachFinallyBlock == null ? null : toRestoreCachFinallyBlock._exception;
+            _CatchFinallyBlock toRestoreCatchFinallyBlock = actualFrame._GetOuterCatchFinally_FromOtherStackFrameIfNeeded();
+            actualFrame._actualException = toRestoreCatchFinallyBlock == null ? null : toRestoreCatchFinallyBlock._exception;
             actualFrame._catchFinally = actualFrame._catchFinally._outerCatchFinally;
         }
 

@@ -184,24 +184,24 @@ return new Size(panelWidth, panelHeight);
 
 			for (int i = 0; i < actualColumnCount; i++)
 			{
-				var columnWith = new GridLength();
+				var columnWidth = new GridLength();
 				if (i < realColumnCount)
 				{
-					columnWith = _columnWidths[i];
+					columnWidth = _columnWidths[i];
 				}
 				else if (_rowHeights.Count > 0)
 				{
-					columnWith = new GridLength(1, GridUnitType.Star);
+					columnWidth = new GridLength(1, GridUnitType.Star);
 				}
 
-				if (columnWith.IsStar)
+				if (columnWidth.IsStar)
 				{
-					rawStarsTotal += columnWith.Value;
+					rawStarsTotal += columnWidth.Value;
 				}
-				else if (columnWith.IsAbsolute)
+				else if (columnWidth.IsAbsolute)
 				{
 					//Find the maximum width between the specified value and all its visible elements' minimum widths
-					var columnLocalWidth = columnWith.Value;
+					var columnLocalWidth = columnWidth.Value;
 
 					//Element i, i+itemsPerRow, i+2*itemsPerRow, i+3*itemsPerRow...
 					for (var k = i; k < totalChildren; k += actualColumnCount)
@@ -251,16 +251,16 @@ return new Size(panelWidth, panelHeight);
 				//Set widths to star-widths
 				for (var i = 0; i < actualColumnCount; i++)
 				{
-					var columnWith = new GridLength(1, GridUnitType.Star);
+					var columnWidth = new GridLength(1, GridUnitType.Star);
 					if (i < realColumnCount)
 					{
-						columnWith = _columnWidths[i];
+						columnWidth = _columnWidths[i];
 					}
 
-					if (columnWith.IsStar)
+					if (columnWidth.IsStar)
 					{
 						//The width with GridLength 1* is not 1
-						var columnLocalWidth = (columnWith.Value * availableWidthForStars) / rawStarsTotal;
+						var columnLocalWidth = (columnWidth.Value * availableWidthForStars) / rawStarsTotal;
 
 						//Element i, i+itemsPerRow, i+2*itemsPerRow, i+3*itemsPerRow...
 						for (var k = i; k < totalChildren; k += actualColumnCount)

@@ -192,16 +192,16 @@ namespace Jalmevia.Polar.Parsing
 					return;
 				}
 
-				foreach (var ns2 in ns._usings)
+				foreach (var usingNamespace in ns._usings)
 				{
-					if (ns2._classParsers.GetValueOrDefault(typeName) is { } targetClassParser2)
+					if (usingNamespace._classParsers.GetValueOrDefault(typeName) is { } usingClassParser)
 					{
-						_Parse_InsideClass_WriteMode(targetClassParser2);
+						_Parse_InsideClass_WriteMode(usingClassParser);
 						return;
 					}
-					if (ns2._dotNetTypes.GetValueOrDefault(typeName) is { } targetType2)
+					if (usingNamespace._dotNetTypes.GetValueOrDefault(typeName) is { } usingType)
 					{
-						_Parse_InsideDotNetType_WriteMode(targetType2);
+						_Parse_InsideDotNetType_WriteMode(usingType);
 						return;
 					}
 				}
@@ -850,8 +850,8 @@ namespace Jalmevia.Polar.Parsing
 
 			var token = _ParseOpenParenthesis();
 
-			var paramaterLocals = _GetParameterLocals();
-			if (paramaterLocals.Count >= method._parameters.Count)
+			var parameterLocals = _GetParameterLocals();
+			if (parameterLocals.Count >= method._parameters.Count)
 				throw _tokens.CompilerException("Too many parameters for the method: " + method._name);
 
 			var prepareInstruction = new PrepareCall();
@@ -862,7 +862,7 @@ namespace Jalmevia.Polar.Parsing
 			_AddInstruction(instance, token);
 
 			int parameterIndex = 1;
-			foreach (var parameter in paramaterLocals)
+			foreach (var parameter in parameterLocals)
 			{
 				parameter.SetType(method._parameters[parameterIndex]._parameterType);
 
@@ -1076,12 +1076,12 @@ namespace Jalmevia.Polar.Parsing
 						_AddInstruction(prepareInstruction, token);
 						_preparedCalls.Add(new KeyValuePair<MethodCallBase, _MethodParser>(prepareInstruction, method));
 						_AddInstruction(CallMethodWithoutResult.Instance, token);
-						var tryFinally2 = new PushCatchFinally();
-						_AddInstruction(tryFinally2, token);
+						var finalizerTryFinally = new PushCatchFinally();
+						_AddInstruction(finalizerTryFinally, token);
 						_ParseSingleOrMultipleInstructions();
 						token = _tokens.GetActual();
 						_AddInstruction(PopCatchFinally.Instance, token);
-						tryFinally2.InstructionIndex = _instructions.Count;
+						finalizerTryFinally.InstructionIndex = _instructions.Count;
 						prepareInstruction = new PrepareCall();
 						_AddInstruction(prepareInstruction, token);
 						_preparedCalls.Add(new KeyValuePair<MethodCallBase, _MethodParser>(prepareInstruction, finalizerMethod));
@@ -1240,8 +1240,8 @@ namespace Jalmevia.Polar.Parsing
 
 			var token = _ParseOpenParenthesis();
 
-			var parameterlLocals = _GetParameterLocals();
-			if (parameterlLocals.Count > method._parameters.Count)
+			var parameterLocals = _GetParameterLocals();
+			if (parameterLocals.Count > method._parameters.Count)
 				throw _tokens.CompilerException("Too many parameters for the method: " + method._name);
 
 			var prepareInstruction = new PrepareCall();
@@ -1249,7 +1249,7 @@ namespace Jalmevia.Polar.Parsing
 			_AddInstruction(prepareInstruction, token);
 
 			var index = 0;
-			foreach (var parameter in parameterlLocals)
+			foreach (var parameter in parameterLocals)
 			{
 				parameter.CheckType(method._parameters[index]._parameterType);
 				_AddInstruction(new SetParameter {LocalIndex = parameter._index, ParameterIndex = index}, token);
@@ -1747,7 +1747,7 @@ namespace Jalmevia.Polar.Parsing
 
 		_LocalDefinition _ParseSingleItem_CreateLocalIfNeeded()
 		{
-			var locaDefinition = _ParseSingleItem_CreateLocalIfNeeded2();
+			var localDefinition = _ParseSingleItem_CreateLocalIfNeeded2();
 
 			while (true)
 			{
@@ -1756,29 +1756,29 @@ namespace Jalmevia.Polar.Parsing
 				{
 					case _TokenType.Multiply:
 					{
-						locaDefinition = _CreateCopyIfNeeded(locaDefinition);
+						localDefinition = _CreateCopyIfNeeded(localDefinition);
 						var nextLocal = _ParseSingleItem_CreateLocalIfNeeded2();
-						_AddInstruction(new Jalmevia.Polar.Virtualization.Instructions.Math.Multiply { FirstLocalIndex = locaDefinition._index, SecondLocalIndex = nextLocal._index, ResultLocalIndex = locaDefinition._index }, nextToken);
+						_AddInstruction(new Jalmevia.Polar.Virtualization.Instructions.Math.Multiply { FirstLocalIndex = localDefinition._index, SecondLocalIndex = nextLocal._index, ResultLocalIndex = localDefinition._index }, nextToken);
 						continue;
 					}
 					case _TokenType.Divide:
 					{
-						locaDefinition = _CreateCopyIfNeeded(locaDefinition);
+						localDefinition = _CreateCopyIfNeeded(localDefinition);
 						var nextLocal = _ParseSingleItem_CreateLocalIfNeeded2();
-						_AddInstruction(new Jalmevia.Polar.Virtualization.Instructions.Math.Divide { FirstLocalIndex = locaDefinition._index, SecondLocalIndex = nextLocal._index, ResultLocalIndex = locaDefinition._index }, nextToken);
+						_AddInstruction(new Jalmevia.Polar.Virtualization.Instructions.Math.Divide { FirstLocalIndex = localDefinition._index, SecondLocalIndex = nextLocal._index, ResultLocalIndex = localDefinition._index }, nextToken);
 						continue;
 					}
 					case _TokenType.BitwiseAnd:
 					{
-						locaDefinition = _CreateCopyIfNeeded(locaDefinition);
+						localDefinition = _CreateCopyIfNeeded(localDefinition);
 						var nextLocal = _ParseSingleItem_CreateLocalIfNeeded2();
-						_AddInstruction(new Virtualization.Instructions.Math.BitwiseAnd { FirstLocalIndex = locaDefinition._index, SecondLocalIndex = nextLocal._index, ResultLocalIndex = locaDefinition._index }, nextToken);
+						_AddInstruction(new Virtualization.Instructions.Math.BitwiseAnd { FirstLocalIndex = localDefinition._index, SecondLocalIndex = nextLocal._index, ResultLocalIndex = localDefinition._index }, nextToken);
 						continue;
 					}
 				}
 
 				_tokens._position--;
-				return locaDefinition;
+				return localDefinition;
 			}
 		}
 
@@ -1901,22 +1901,22 @@ namespace Jalmevia.Polar.Parsing
 
 		void _ParseCast(_LocalDefinition resultLocal)
 		{
-			var syntheticObject = _ParseExpression_CreateLocalIfNeeded();
+			var valueToCast = _ParseExpression_CreateLocalIfNeeded();
 			var operation = _ParseSingleLowerName();
 			object type;
 			switch (operation)
 			{
 				case "as":
-					var as_token = _tokens._tokens[_tokens._position];
+					var asToken = _tokens._tokens[_tokens._position];
 					type = _namespace._GetType(_tokens, false);
 					resultLocal.CheckType(type);
-					_AddInstruction(new DotNetCastAs {FromLocalIndex = syntheticObject._index, Type = (Type)type, ResultLocalIndex = resultLocal._index}, as_token);
+					_AddInstruction(new DotNetCastAs {FromLocalIndex = valueToCast._index, Type = (Type)type, ResultLocalIndex = resultLocal._index}, asToken);
 					break;
 				case "to":
-					var to_token = _tokens._tokens[_tokens._position];
+					var toToken = _tokens._tokens[_tokens._position];
 					type = _namespace._GetType(_tokens, false);
 					resultLocal.CheckType(type);
-					_AddInstruction(new DotNetCastTo {FromLocalIndex = syntheticObject._index, Type = (Type)type, ResultLocalIndex = resultLocal._index}, to_token);
+					_AddInstruction(new DotNetCastTo {FromLocalIndex = valueToCast._index, Type = (Type)type, ResultLocalIndex = resultLocal._index}, toToken);
 					break;
 				default:
 					throw _tokens.CompilerException("\"as\" or \"to\" expected.");
@@ -2035,12 +2035,12 @@ namespace Jalmevia.Polar.Parsing
 							return;
 						}
 
-						var dotNetTypeParser = currentNamespace._dotNetTypes.GetValueOrDefault(name);
-						if (dotNetTypeParser != null)
+						var dotNetType = currentNamespace._dotNetTypes.GetValueOrDefault(name);
+						if (dotNetType != null)
 						{
 							_ParseOpenParenthesis();
-							resultLocal.SetType(dotNetTypeParser);
-							_ParseNewDotNetType(resultLocal, dotNetTypeParser);
+							resultLocal.SetType(dotNetType);
+							_ParseNewDotNetType(resultLocal, dotNetType);
 							return;
 						}
 
@@ -2055,12 +2055,12 @@ namespace Jalmevia.Polar.Parsing
 								return;
 							}
 
-							var usingDotNetTypeParser = usingNamespace._dotNetTypes.GetValueOrDefault(name);
-							if (usingDotNetTypeParser != null)
+							var usingDotNetType = usingNamespace._dotNetTypes.GetValueOrDefault(name);
+							if (usingDotNetType != null)
 							{
 								_ParseOpenParenthesis();
-								resultLocal.SetType(usingDotNetTypeParser);
-								_ParseNewDotNetType(resultLocal, usingDotNetTypeParser);
+								resultLocal.SetType(usingDotNetType);
+								_ParseNewDotNetType(resultLocal, usingDotNetType);
 								return;
 							}
 						}
@@ -2375,18 +2375,18 @@ namespace Jalmevia.Polar.Parsing
 
 		string _ParseSingleLowerName()
 		{
-			var prevToken = _tokens.GetNext();
-			if (prevToken._type != _TokenType.LowerName)
+			var token = _tokens.GetNext();
+			if (token._type != _TokenType.LowerName)
 				throw _tokens.CompilerException("Expecting a name (lowercase beginning).");
-			return (string) prevToken._value;
+			return (string) token._value;
 		}
 
 		string _ParseSingleUpperName()
 		{
-			var prevToken = _tokens.GetNext();
-			if (prevToken._type != _TokenType.UpperName)
+			var token = _tokens.GetNext();
+			if (token._type != _TokenType.UpperName)
 				throw _tokens.CompilerException("Expecting a name (uppercase beginning).");
-			return (string) prevToken._value;
+			return (string) token._value;
 		}
 
 		void _ParseLocal_ReadMode(_LocalDefinition toLocalDefinition, _LocalDefinition localDefinition)

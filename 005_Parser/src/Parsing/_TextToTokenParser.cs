@@ -212,9 +212,9 @@ namespace Jalmevia.Polar.Parsing
                 _AddToken(_TokenType.Multiply, "*");
                 return;
             }
-            char lookAinent = _unit[positionForLookahead];
+            char lookAhead = _unit[positionForLookahead];
 
-            switch (lookAinent)
+            switch (lookAhead)
             {
                 case '=':
                     _position++;
@@ -237,25 +237,25 @@ namespace Jalmevia.Polar.Parsing
                 return;
             }
             char lookAhead = _unit[positionForLookahead];
-            int serachingPosition;
+            int searchingPosition;
 
             switch (lookAhead)
             {
                 case '*':
 
-                    for (serachingPosition = positionForLookahead + 1; serachingPosition < length; serachingPosition++)
+                    for (searchingPosition = positionForLookahead + 1; searchingPosition < length; searchingPosition++)
                     {
-                        lookAhead = _unit[serachingPosition];
+                        lookAhead = _unit[searchingPosition];
                         switch (lookAhead)
                         {
                             case '\r':
                                 _lineNumber++;
                                 break;
                             case '\n':
-                                if (_unit[serachingPosition - 1] != '\r') _lineNumber++;
+                                if (_unit[searchingPosition - 1] != '\r') _lineNumber++;
                                 break;
                             case '*':
-                                positionForLookahead = serachingPosition + 1;
+                                positionForLookahead = searchingPosition + 1;
                                 if (positionForLookahead < length)
                                 {
                                     if (_unit[positionForLookahead] == '/')
@@ -679,28 +679,28 @@ namespace Jalmevia.Polar.Parsing
         private void _FormattedNumber()
         {
             var length = _unit.Length;
-            var positionForLookAHead = _position + 1;
+            var positionForLookahead = _position + 1;
 
-            if (positionForLookAHead == length)
+            if (positionForLookahead == length)
             {
                 _AddToken(_TokenType.NumberInt64, (long)0);
                 return;
             }
-            var c = _unit[positionForLookAHead];
+            var c = _unit[positionForLookahead];
 
             switch (c)
             {
                 case 'b':
-                    positionForLookAHead++;
-                    if (positionForLookAHead == length) throw ParserException("File ended before the number is completed.");
-                    c = _unit[positionForLookAHead];
+                    positionForLookahead++;
+                    if (positionForLookahead == length) throw ParserException("File ended before the number is completed.");
+                    c = _unit[positionForLookahead];
 
                     if (c < '0' || c > '1') throw ParserException("A value of 0 or 1 is expected.");
 
                     ulong ul = 0;
                     int i;
 
-                    for (i = positionForLookAHead; i < length; i++)
+                    for (i = positionForLookahead; i < length; i++)
                     {
                         c = _unit[i];
                         if (c == '0')
@@ -719,15 +719,15 @@ namespace Jalmevia.Polar.Parsing
                     _position = i - 1;
                     break;
                 case 'x':
-                    positionForLookAHead++;
-                    if (positionForLookAHead == length) throw ParserException("File ended before the number is completed.");
-                    c = _unit[positionForLookAHead];
+                    positionForLookahead++;
+                    if (positionForLookahead == length) throw ParserException("File ended before the number is completed.");
+                    c = _unit[positionForLookahead];
 
                     if ((c < '0' || c > '9') && (c < 'a' || c > 'f') && (c < 'A' || c > 'F')) throw ParserException("An hexadecimal value (0 to 9 or A to F) is expected.");
 
                     ul = 0;
 
-                    for (i = positionForLookAHead; i < length; i++)
+                    for (i = positionForLookahead; i < length; i++)
                     {
                         c = _unit[i];
                         if (c >= '0' && c <= '9')
