@@ -1642,7 +1642,7 @@ namespace Jalmevia.Polar.Parsing
 
 		void _ParseExpression_PutOnLocal(_LocalDefinition result)
 		{
-			_ParseExpression_PutOnLocal2(result);
+			_ParseSum_PutOnLocal(result);
 
 			while (true)
 			{
@@ -1651,19 +1651,19 @@ namespace Jalmevia.Polar.Parsing
 				{
 					case _TokenType.Multiply:
 					{
-						var multiplyNext = _ParseSingleItem_CreateLocalIfNeeded2();
+						var multiplyNext = _ParseSingleItem_CreateLocalIfNeeded();
 						_AddInstruction(new Jalmevia.Polar.Virtualization.Instructions.Math.Multiply { FirstLocalIndex = result._index, SecondLocalIndex = multiplyNext._index, ResultLocalIndex = result._index }, nextToken);
 						continue;
 					}
 					case _TokenType.Divide:
 					{
-						var multiplyNext = _ParseSingleItem_CreateLocalIfNeeded2();
-						_AddInstruction(new Jalmevia.Polar.Virtualization.Instructions.Math.Divide { FirstLocalIndex = result._index, SecondLocalIndex = multiplyNext._index, ResultLocalIndex = result._index }, nextToken);
+						var divideNext = _ParseSingleItem_CreateLocalIfNeeded();
+						_AddInstruction(new Jalmevia.Polar.Virtualization.Instructions.Math.Divide { FirstLocalIndex = result._index, SecondLocalIndex = divideNext._index, ResultLocalIndex = result._index }, nextToken);
 						continue;
 					}
 					case _TokenType.BitwiseAnd:
 					{
-						var andNext = _ParseSingleItem_CreateLocalIfNeeded2();
+						var andNext = _ParseSingleItem_CreateLocalIfNeeded();
 						_AddInstruction(new Virtualization.Instructions.Math.BitwiseAnd { FirstLocalIndex = result._index, SecondLocalIndex = andNext._index, ResultLocalIndex = result._index }, nextToken);
 						continue;
 					}
@@ -1672,7 +1672,7 @@ namespace Jalmevia.Polar.Parsing
 					case _TokenType.BitwiseOr:
 					case _TokenType.BitwiseXor:
 						_tokens._position--;
-						_ParseExpression_PutOnLocal2(result, true);
+						_ParseSum_PutOnLocal(result, true);
 						return;
 				}
 
@@ -1681,7 +1681,7 @@ namespace Jalmevia.Polar.Parsing
 			}
 		}
 
-		void _ParseExpression_PutOnLocal2(_LocalDefinition resultLocal, bool isFirstItemParsed = false)
+		void _ParseSum_PutOnLocal(_LocalDefinition resultLocal, bool isFirstItemParsed = false)
 		{
 			var token = _tokens.GetNext();
 			if (token._type == _TokenType.New)
@@ -1701,30 +1701,30 @@ namespace Jalmevia.Polar.Parsing
 				{
 					case _TokenType.Add:
 					{
-						var otherLocal = _ParseSingleItem_CreateLocalIfNeeded();
+						var otherLocal = _ParseTerm_CreateLocalIfNeeded();
 						otherLocal.SetType(typeof(long));
 						_AddInstruction(new Jalmevia.Polar.Virtualization.Instructions.Math.Add { FirstLocalIndex = resultLocal._index, SecondLocalIndex = otherLocal._index, ResultLocalIndex = resultLocal._index }, nextToken);
 						continue;
 					}
 					case _TokenType.Subtract:
 					{
-						var otherLocal = _ParseSingleItem_CreateLocalIfNeeded();
+						var otherLocal = _ParseTerm_CreateLocalIfNeeded();
 						otherLocal.SetType(typeof(long));
 						_AddInstruction(new Jalmevia.Polar.Virtualization.Instructions.Math.Subtract { FirstLocalIndex = resultLocal._index, SecondLocalIndex = otherLocal._index, ResultLocalIndex = resultLocal._index }, nextToken);
 						continue;
 					}
 					case _TokenType.BitwiseOr:
 					{
-						var orNext = _ParseSingleItem_CreateLocalIfNeeded();
+						var orNext = _ParseTerm_CreateLocalIfNeeded();
 						orNext.SetType(typeof(long));
 						_AddInstruction(new Virtualization.Instructions.Math.BitwiseOr { FirstLocalIndex = resultLocal._index, SecondLocalIndex = orNext._index, ResultLocalIndex = resultLocal._index }, nextToken);
 						continue;
 					}
 					case _TokenType.BitwiseXor:
 					{
-						var orNext = _ParseSingleItem_CreateLocalIfNeeded();
-						orNext.SetType(typeof(long));
-						_AddInstruction(new Virtualization.Instructions.Math.BitwiseXor { FirstLocalIndex = resultLocal._index, SecondLocalIndex = orNext._index, ResultLocalIndex = resultLocal._index }, nextToken);
+						var xorNext = _ParseTerm_CreateLocalIfNeeded();
+						xorNext.SetType(typeof(long));
+						_AddInstruction(new Virtualization.Instructions.Math.BitwiseXor { FirstLocalIndex = resultLocal._index, SecondLocalIndex = xorNext._index, ResultLocalIndex = resultLocal._index }, nextToken);
 						continue;
 					}
 				}
@@ -1745,9 +1745,9 @@ namespace Jalmevia.Polar.Parsing
 			return copy;
 		}
 
-		_LocalDefinition _ParseSingleItem_CreateLocalIfNeeded()
+		_LocalDefinition _ParseTerm_CreateLocalIfNeeded()
 		{
-			var localDefinition = _ParseSingleItem_CreateLocalIfNeeded2();
+			var localDefinition = _ParseSingleItem_CreateLocalIfNeeded();
 
 			while (true)
 			{
@@ -1757,21 +1757,21 @@ namespace Jalmevia.Polar.Parsing
 					case _TokenType.Multiply:
 					{
 						localDefinition = _CreateCopyIfNeeded(localDefinition);
-						var nextLocal = _ParseSingleItem_CreateLocalIfNeeded2();
+						var nextLocal = _ParseSingleItem_CreateLocalIfNeeded();
 						_AddInstruction(new Jalmevia.Polar.Virtualization.Instructions.Math.Multiply { FirstLocalIndex = localDefinition._index, SecondLocalIndex = nextLocal._index, ResultLocalIndex = localDefinition._index }, nextToken);
 						continue;
 					}
 					case _TokenType.Divide:
 					{
 						localDefinition = _CreateCopyIfNeeded(localDefinition);
-						var nextLocal = _ParseSingleItem_CreateLocalIfNeeded2();
+						var nextLocal = _ParseSingleItem_CreateLocalIfNeeded();
 						_AddInstruction(new Jalmevia.Polar.Virtualization.Instructions.Math.Divide { FirstLocalIndex = localDefinition._index, SecondLocalIndex = nextLocal._index, ResultLocalIndex = localDefinition._index }, nextToken);
 						continue;
 					}
 					case _TokenType.BitwiseAnd:
 					{
 						localDefinition = _CreateCopyIfNeeded(localDefinition);
-						var nextLocal = _ParseSingleItem_CreateLocalIfNeeded2();
+						var nextLocal = _ParseSingleItem_CreateLocalIfNeeded();
 						_AddInstruction(new Virtualization.Instructions.Math.BitwiseAnd { FirstLocalIndex = localDefinition._index, SecondLocalIndex = nextLocal._index, ResultLocalIndex = localDefinition._index }, nextToken);
 						continue;
 					}
@@ -1782,7 +1782,7 @@ namespace Jalmevia.Polar.Parsing
 			}
 		}
 
-		_LocalDefinition _ParseSingleItem_CreateLocalIfNeeded2()
+		_LocalDefinition _ParseSingleItem_CreateLocalIfNeeded()
 		{
 			var valueToken = _tokens.GetNext();
 			switch (valueToken._type)

@@ -80,10 +80,10 @@ namespace Jalmevia.Polar.Parsing
                 innerNamespace = new _NamespaceParser(_isDebugable, globalNamespace: _globalNamespace, parent: this, compiler: _compiler, name: innerNamespaceName);
                 _innerNamespaces.Add(innerNamespaceName, innerNamespace);
             }
-            innerNamespace._ParseInnerNamespace2(_tokens);
+            innerNamespace._ParseBlockOrInnerNamespace(_tokens);
         }
 
-        private void _ParseInnerNamespace2(_TokenList tokenList)
+        private void _ParseBlockOrInnerNamespace(_TokenList tokenList)
         {
             var innerToken = tokenList.GetNext();
 
