@@ -52,7 +52,7 @@ namespace Jalmevia.WpfControls {
 		}
 
 		public void Clear() {
-			fCheckBox.IsChecked = fCheckBox.IsThreeState ? (Boolean?) null : false;
+			fCheckBox.IsChecked = fCheckBox.IsThreeState ? null : false;
 		}
 
 		public Boolean IsReadOnly {

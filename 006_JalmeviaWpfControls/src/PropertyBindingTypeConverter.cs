@@ -66,8 +66,7 @@ namespace Jalmevia.WpfControls {
 		}
 
 		public override object ConvertFrom( ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value ) {
-			String strValue = value as String;
-			return ConvertFrom( strValue );
+			return ConvertFrom( value as String );
 		}
 
 		public static GridPropertyBinding ConvertFrom( String value ) {
@@ -105,8 +104,7 @@ namespace Jalmevia.WpfControls {
 		}
 
 		public override object ConvertTo( ITypeDescriptorContext context, System.Globalization.CultureInfo culture, object value, Type destinationType ) {
-			var gridPropertyBinding = value as GridPropertyBinding;
-			return ConvertTo( gridPropertyBinding );
+			return ConvertTo( value as GridPropertyBinding );
 		}
 
 		public static String ConvertTo( GridPropertyBinding propertyBinding ) {

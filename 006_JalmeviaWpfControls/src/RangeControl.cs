@@ -61,8 +61,8 @@ namespace Jalmevia.WpfControls {
 			fTextBox.LostFocus += fTextBox_LostFocus;
 
 			global::Jalmevia.Ranges.RangeAttribute rangeAttribute = Range.GetRangeAttribute( typeof( TRange ) );
-			fSlider.Minimum = (Double) Convert.ToDouble( rangeAttribute.MinimumValue );
-			fSlider.Maximum = (Double) Convert.ToDouble( rangeAttribute.MaximumValue );
+			fSlider.Minimum = Convert.ToDouble( rangeAttribute.MinimumValue );
+			fSlider.Maximum = Convert.ToDouble( rangeAttribute.MaximumValue );
 			p_GetSliderValue();
 		}
 

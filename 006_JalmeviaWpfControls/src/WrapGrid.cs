@@ -97,10 +97,10 @@ namespace Jalmevia.WpfControls
 
 			var panelWidth = 0.0d;
 			foreach (var width in _finalWidths)
-				panelWidth += (double)width;
+				panelWidth += width;
 			var panelHeight = 0.0d;
 			foreach (var height in _finalHeights)
-				panelHeight += (double)height;
+				panelHeight += height;
 
 			// Do a second measurement round to let the children know the final sizes
 			columnCount = _columnWidths.Count;
@@ -448,10 +448,10 @@ return new Size(panelWidth, panelHeight);
 
 			var realWidth = 0.0d;
 			foreach (var w in _finalWidths)
-				realWidth += (double)w;
+				realWidth += w;
 			var realHeight = 0.0d;
 			foreach (var h in _finalHeights)
-				realHeight += (double)h;
+				realHeight += h;
 
 			return new Size(realWidth, realHeight);
 		}

@@ -57,7 +57,7 @@ namespace WpfControlFactorySample
         {
             get
             {
-                return (object)Value;
+                return Value;
             }
 
             set

@@ -18,8 +18,8 @@ namespace Jalmevia.Polar.Parsing
 	sealed class _MethodParser
 	{
 		readonly _NamespaceParser _globalNamespace;
-		readonly global::System.Collections.Generic.List<Action> _parseContinueList = new global::System.Collections.Generic.List<Action>();
-		readonly global::System.Collections.Generic.List<Action> _parseBreakList = new global::System.Collections.Generic.List<Action>();
+		readonly List<Action> _parseContinueList = new List<Action>();
+		readonly List<Action> _parseBreakList = new List<Action>();
 		readonly PolarInstructions _instructions = new PolarInstructions();
 		readonly _ClassParser _classParser;
 		readonly _NamespaceParser _namespace;
@@ -2653,13 +2653,11 @@ namespace Jalmevia.Polar.Parsing
 				for (var i = 0; i < count; i++)
 				{
 					var p = _parameters[i];
-					var polarParameter = new PolarParameter(p._name, null, p._defaultValue, p._isRequired);
-					parameters[i] = polarParameter;
+					parameters[i] = new PolarParameter(p._name, null, p._defaultValue, p._isRequired);
 				}
 			}
 
-			PolarMethod polarMethod = new PolarMethod(_name, _returnType, parameters, _instructions);
-			_polarMethod = polarMethod;
+			_polarMethod = new PolarMethod(_name, _returnType, parameters, _instructions);
 		}
 
 		internal void _CorrectCalls()

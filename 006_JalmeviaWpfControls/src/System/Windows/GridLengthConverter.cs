@@ -43,9 +43,7 @@ namespace System.Windows
 			}
 
 			var number = Double.Parse(source, CultureInfo.InvariantCulture);
-			var result = new GridLength(number, type);
-
-			return result;
+			return new GridLength(number, type);
 		}
 	}
 }
